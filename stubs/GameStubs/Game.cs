@@ -125,9 +125,10 @@ public class TombStone : MonoBehaviour
     private void OnTakeAllSuccess()
     {
         m_empty = true;
-        All.Remove(this);
         Destroy(gameObject);
     }
+
+    private void OnDestroy() => All.Remove(this);
 }
 
 public class Minimap : MonoBehaviour

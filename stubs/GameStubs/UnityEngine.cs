@@ -22,6 +22,7 @@ namespace UnityEngine
             switch (obj)
             {
                 case GameObject go:
+                    GameObject.Live.Remove(go);
                     foreach (Transform child in go.transform.Children.ToList()) Destroy(child.gameObject);
                     foreach (Component c in go.Components.ToList()) Destroy(c);
                     go.transform.SetParent(null);
@@ -33,6 +34,10 @@ namespace UnityEngine
         }
 
         public static void DontDestroyOnLoad(Object target) { }
+
+        /// <summary>Every live component of type T, in the order their objects were created.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            GameObject.Live.SelectMany(go => go.Components.OfType<T>()).Where(c => c != null).ToArray();
 
         // Unity compares a destroyed object equal to null; the mod's null checks rely on it.
         public static bool operator ==(Object? a, Object? b)
@@ -54,6 +59,7 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
+        internal static readonly List<GameObject> Live = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
         private bool _activeSelf = true;
 
@@ -62,6 +68,7 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
+            Live.Add(this);
             bool rect = components.Contains(typeof(RectTransform));
             transform = rect ? new RectTransform() : new Transform();
             Attach(transform);
