@@ -26,9 +26,9 @@ while ((line = System.Console.ReadLine()) != null)
             case "leave": host.Leave(); host.Frames(1); break;
             case "goto": host.Goto(float.Parse(w[1], culture), float.Parse(w[2], culture)); host.Frames(1); break;
             case "look": host.Look(float.Parse(w[1], culture), float.Parse(w[2], culture)); host.Frames(1); break;
-            case "map": host.Press("ZInput:Map"); break;
+            case "map": host.Press("ZInput:Map"); host.Frames(1); break;
             case "mouse": host.Mouse(float.Parse(w[1], culture), float.Parse(w[2], culture)); host.Frames(1); break;
-            case "key": host.Press(w[1]); break;
+            case "key": host.Press(w[1]); host.Frames(1); break;
             case "pad": ZInput.m_gamepadActive = w[1] == "on"; host.Frames(1); break;
             case "click": if (!host.Click(w[1])) System.Console.WriteLine($"no active button '{w[1]}'"); break;
             case "die": host.Die(w.Length < 2 || w[1] != "noitems"); host.Frames(1); break;
