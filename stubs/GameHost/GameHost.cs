@@ -168,6 +168,8 @@ namespace GameHost
                 .OrderBy(t => Distance(t.transform.position, Player!.transform.position)).FirstOrDefault();
             if (own == null) return false;
             Call(own, "OnTakeAllSuccess");
+            // The emptied tombstone goes once the game's handler (and the mod's patch) are done.
+            UnityEngine.Object.Destroy(own.gameObject);
             return true;
         }
 

@@ -122,11 +122,7 @@ public class TombStone : MonoBehaviour
     public bool IsOwner() => Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == m_ownerUID;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnTakeAllSuccess()
-    {
-        m_empty = true;
-        Destroy(gameObject);
-    }
+    private void OnTakeAllSuccess() => m_empty = true;
 
     private void OnDestroy() => All.Remove(this);
 }
