@@ -66,7 +66,9 @@ namespace GameHost
         /// <summary>Enters a world: the scene's map, HUD and camera come, then ZNet and the local player.</summary>
         public void Join(long worldUid, string character)
         {
+            // Between two worlds the main menu runs frames with no player in any world.
             Leave();
+            Frames(1);
             var game = World("_GameMain").AddComponent<Game>();
             Game.instance = game;
             game.m_profile.m_playerName = character;
