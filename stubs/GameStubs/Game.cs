@@ -107,22 +107,20 @@ public class Player : MonoBehaviour
 public class TombStone : MonoBehaviour
 {
     public static readonly List<TombStone> All = new List<TombStone>();
-    public string m_ownerName = string.Empty;
     public long m_ownerUID;
-    public bool m_empty;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(string ownerName, long ownerUID)
     {
-        m_ownerName = ownerName;
         m_ownerUID = ownerUID;
         All.Add(this);
     }
 
     public bool IsOwner() => Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == m_ownerUID;
 
+    // The game runs this once every item has moved to the player; the host then removes the stone.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnTakeAllSuccess() => m_empty = true;
+    private void OnTakeAllSuccess() { }
 
     private void OnDestroy() => All.Remove(this);
 }
@@ -139,19 +137,16 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Vector3 m_pos;
         public Sprite? m_icon;
-        public bool m_save;
         public bool m_checked;
         public bool m_animate;
-        public long m_ownerID;
     }
 
     public static Minimap? instance;
     public static bool m_inTextInput;
     public MapMode m_mode = MapMode.Small;
     public RawImage m_mapImageLarge = null!;
-    // World metres that one screen pixel of the large map covers; the map is centred on m_mapCenter.
+    // World metres that one screen pixel of the large map covers; the map is centred on the world origin.
     public float m_largeZoom = 1f;
-    public Vector3 m_mapCenter;
     private readonly List<PinData> m_pins = new List<PinData>();
     private int m_pinUpdates;
 
@@ -168,7 +163,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_checked = isChecked };
         m_pins.Add(pin);
         return pin;
     }
@@ -241,7 +236,7 @@ public class Minimap : MonoBehaviour
         var corners = new Vector3[4];
         m_mapImageLarge.rectTransform.GetWorldCorners(corners);
         float cx = (corners[0].x + corners[2].x) * 0.5f, cy = (corners[0].y + corners[2].y) * 0.5f;
-        return new Vector3(m_mapCenter.x + (screenPos.x - cx) * m_largeZoom, 0f, m_mapCenter.z + (screenPos.y - cy) * m_largeZoom);
+        return new Vector3((screenPos.x - cx) * m_largeZoom, 0f, (screenPos.y - cy) * m_largeZoom);
     }
 }
 

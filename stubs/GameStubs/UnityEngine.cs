@@ -358,21 +358,18 @@ namespace UnityEngine
 
         public void SetPixels(Color[] colors) => _pixels = colors.Select(c => (Color32)c).ToArray();
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; } = null!;
-        public Rect rect { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+            new Sprite { texture = texture };
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-            new Sprite { texture = texture, rect = rect, border = border };
+            new Sprite { texture = texture };
     }
 
     public class AudioClip : Object
