@@ -78,7 +78,7 @@ namespace UnityEngine
             }
         }
 
-        public Transform transform { get; private set; }
+        public Transform transform { get; }
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -89,16 +89,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            // A Canvas brings its RectTransform, as in Unity.
-            if (type == typeof(Canvas) && !(transform is RectTransform))
-            {
-                Transform old = transform;
-                Components.Remove(old);
-                transform = new RectTransform();
-                Attach(transform);
-                transform.SetParent(old.parent);
-            }
-
             var component = (Component)Activator.CreateInstance(type, nonPublic: true)!;
             Attach(component);
             if (component is MonoBehaviour behaviour)

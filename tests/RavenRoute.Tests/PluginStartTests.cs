@@ -21,6 +21,12 @@ namespace RavenRoute.Tests
             Assert.Equal(new[] { "1. Camp", "2. Mine" }, GameHost.Host.Pins.Select(p => p.m_name));
             Assert.Equal("50m", world.Text("ActiveDistance"));
             Assert.Equal("Camp", world.Text("ActiveName"));
+            Assert.True(HarmonyLib.Harmony.HasAnyPatches(RavenRoutePlugin.PluginGuid));
+
+            world.Host.Quit();
+            Assert.False(HarmonyLib.Harmony.HasAnyPatches(RavenRoutePlugin.PluginGuid));
+            Assert.Empty(GameHost.Host.Pins);
+            Assert.Empty(GameHost.Host.VisibleTexts());
         }
     }
 }
