@@ -7,6 +7,7 @@ using GameHost;
 using RavenRoute.Navigation;
 using Xunit;
 using Vector3 = UnityEngine.Vector3;
+using static RavenRoute.Tests.TestWorld;
 
 namespace RavenRoute.Tests
 {
@@ -379,19 +380,9 @@ namespace RavenRoute.Tests
         {
             using var world = Join(null);
             Host host = world.Host;
-            var log = new StringWriter();
-            TextWriter stdout = System.Console.Out;
-            System.Console.SetOut(log);
-            try
-            {
-                host.Set("MapPanel", "AddWaypointKeyboard", "ZInput:");
-            }
-            finally
-            {
-                System.Console.SetOut(stdout);
-            }
+            var log = CaptureConsole(() => host.Set("MapPanel", "AddWaypointKeyboard", "ZInput:"));
 
-            Assert.Contains(log.ToString().Split('\n'), l => l.StartsWith("[Warning") && l.Contains("AddWaypoint (keyboard/mouse)"));
+            Assert.Contains(log, l => l.StartsWith("[Warning") && l.Contains("AddWaypoint (keyboard/mouse)"));
             host.Press("ZInput:Map");
             host.Frames(1);
             Assert.Equal(new[] { "Tab", "Route Drawer" }, Prompts());
@@ -450,8 +441,6 @@ namespace RavenRoute.Tests
         }
 
         private static Minimap.PinData[] PinsOf(Minimap.PinType type) => Host.Pins.Where(p => p.m_type == type).ToArray();
-
-        private static string[] RavenPins() => PinsOf(Minimap.PinType.Icon3).Select(p => p.m_name).ToArray();
 
         /// <summary>The key guide bar as key, action, key, action, ...</summary>
         private static string[] Prompts() =>

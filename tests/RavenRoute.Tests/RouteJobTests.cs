@@ -6,6 +6,8 @@ using GameHost;
 using UnityEngine;
 using Xunit;
 
+using static RavenRoute.Tests.TestWorld;
+
 namespace RavenRoute.Tests
 {
     /// <summary>Jobs 2 to 7 of jobs.md, each driven through the host as a player would.</summary>
@@ -454,28 +456,10 @@ namespace RavenRoute.Tests
 
         private static Minimap.PinData[] RavenPinData() => Host.Pins.Where(p => p.m_type == Minimap.PinType.Icon3).ToArray();
 
-        private static string[] RavenPins() => RavenPinData().Select(p => p.m_name).ToArray();
-
         private static string[] UpcomingNames() =>
             Host.VisibleTexts().Where(l => l.Contains("/UpcomingRow_") && l.Split(": ")[0].EndsWith("/Name"))
                 .Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
 
         private static float Signed(float degrees) => degrees > 180f ? degrees - 360f : degrees;
-
-        private static List<string> CaptureConsole(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var capture = new StringWriter();
-            System.Console.SetOut(capture);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                System.Console.SetOut(original);
-            }
-            return capture.ToString().Split(Environment.NewLine).ToList();
-        }
     }
 }
