@@ -12,7 +12,6 @@ namespace Splatform
 {
     public struct PlatformUserID
     {
-        public string m_id;
     }
 }
 

@@ -50,8 +50,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object? a, Object? b) => !(a == b);
 
-        public static implicit operator bool(Object? obj) => obj != null;
-
         public override bool Equals(object? other) => other is Object o ? this == o : other is null && this == null;
 
         public override int GetHashCode() => base.GetHashCode();
