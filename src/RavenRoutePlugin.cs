@@ -106,7 +106,7 @@ namespace RavenRoute
 
         private LargeMapRoutePanelConfig BindPanelConfig()
         {
-            // No two actions that the focused panel checks in turn share a trigger.
+            // ClearRoute and RemoveStop share Delete; the panel checks Clear first.
             return new LargeMapRoutePanelConfig
             {
                 ShowRoutePanel = Config.Bind(PanelSection, "ShowRoutePanel", true, "Show the route drawer beside the large map."),
@@ -194,8 +194,8 @@ namespace RavenRoute
 
         /// <summary>
         /// Runs before every Minimap.Update; true skips it. The panel ticks here first, so a press
-        /// that it consumed never reaches the map, and the Add Waypoint chord's modifiers keep the
-        /// map from acting on the same click.
+        /// that it consumed never reaches the map, and on the open map the Add Waypoint chord's
+        /// modifiers keep the map from acting on the same click.
         /// </summary>
         private bool OnBeforeMinimapUpdate()
         {
@@ -204,7 +204,7 @@ namespace RavenRoute
                 return false;
             }
 
-            return _panel.HandlePreMinimapUpdate() || _panelConfig.AddWaypointBinding.IsSuppressingVanillaAction();
+            return _panel.HandlePreMinimapUpdate() || (Minimap.IsOpen() && _panelConfig.AddWaypointBinding.IsSuppressingVanillaAction());
         }
 
         private void OnDestroy()

@@ -6,7 +6,7 @@ namespace ValheimModShared
 {
     /// <summary>
     /// Thin wrapper over the plug-in's log source. Debug lines are written only while the
-    /// DebugLogging setting is on, so callers can check <see cref="IsDebugEnabled"/> before
+    /// DebugLogging setting is on, at the Info level that the loader's default log keeps, so callers can check <see cref="IsDebugEnabled"/> before
     /// building expensive messages.
     /// </summary>
     public sealed class DiagnosticLogger
@@ -26,7 +26,7 @@ namespace ValheimModShared
         {
             if (IsDebugEnabled)
             {
-                _log.LogDebug(message);
+                _log.LogInfo(message);
             }
         }
 

@@ -52,7 +52,6 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogDebug(object data) => Log("Debug", data);
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);

@@ -147,7 +147,6 @@ public class Minimap : MonoBehaviour
     // World metres that one screen pixel of the large map covers; the map is centred on the world origin.
     public float m_largeZoom = 1f;
     private readonly List<PinData> m_pins = new List<PinData>();
-    private int m_pinUpdates;
 
     private void Awake() => instance = this;
 
@@ -172,8 +171,8 @@ public class Minimap : MonoBehaviour
 
     public IReadOnlyList<PinData> Pins => m_pins;
 
-    // The game rebuilds its pin icons here; with no renderer it only counts the refreshes.
-    private void UpdatePins() => m_pinUpdates++;
+    // The game rebuilds its pin icons here; with no renderer there is nothing to rebuild.
+    private void UpdatePins() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
@@ -306,7 +305,7 @@ public class GameCamera : MonoBehaviour
     public static GameCamera? instance;
 }
 
-/// <summary>The game's gamepad navigation of its own UI; it counts presses so blocking is visible.</summary>
+/// <summary>The game's gamepad navigation of its own UI; it counts the frames it runs, so blocking is visible.</summary>
 public class UIGamePad : MonoBehaviour
 {
     public int m_updates;

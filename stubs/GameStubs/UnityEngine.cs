@@ -61,8 +61,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -77,7 +75,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -332,32 +329,26 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
     }
 
-    /// <summary>Keeps the pixels it is given, row 0 at the bottom.</summary>
+    /// <summary>Only its size is kept: with no renderer, nothing reads the pixels.</summary>
     public class Texture2D : Texture
     {
-        private Color32[] _pixels;
-
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            _pixels = new Color32[width * height];
         }
 
-        public void SetPixels(Color[] colors) => _pixels = colors.Select(c => (Color32)c).ToArray();
-        public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
+        public void SetPixels(Color[] colors) { }
+        public void SetPixels32(Color32[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; } = null!;
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite();
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-            new Sprite { texture = texture };
+            new Sprite();
     }
 
     public class AudioClip : Object
@@ -365,12 +356,11 @@ namespace UnityEngine
         private float[] _samples = Array.Empty<float>();
 
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _samples = new float[lengthSamples * channels] };
+            new AudioClip { name = name, samples = lengthSamples, frequency = frequency, _samples = new float[lengthSamples * channels] };
 
         public bool SetData(float[] data, int offsetSamples)
         {

@@ -25,9 +25,7 @@ namespace UnityEngine.EventSystems
     {
         public static EventSystem? current { get; set; }
 
-        public GameObject? currentSelectedGameObject { get; private set; }
-
-        public void SetSelectedGameObject(GameObject? selected) => currentSelectedGameObject = selected;
+        public void SetSelectedGameObject(GameObject? selected) { }
     }
 }
 

@@ -10,7 +10,7 @@ using static RavenRoute.Tests.TestWorld;
 
 namespace RavenRoute.Tests
 {
-    /// <summary>Jobs 2 to 7 of jobs.md, each driven through the host as a player would.</summary>
+    /// <summary>The route's jobs, each driven through the host as a player would.</summary>
     public class RouteJobTests
     {
         // ---- Job 2: route per world ----
@@ -100,6 +100,17 @@ namespace RavenRoute.Tests
             Assert.Equal("1. (100, -100)", pin.m_name);
             Assert.Equal(100f, pin.m_pos.x, 2);
             Assert.Equal(-100f, pin.m_pos.z, 2);
+        }
+
+        [Fact]
+        public void HoldingTheAddWaypointModifierWithTheMapClosedStillOpensTheMap()
+        {
+            using var world = Joined();
+
+            world.Host.Press("LeftAlt+ZInput:Map");
+            world.Host.Frames(1);
+
+            Assert.True(Minimap.IsOpen());
         }
 
         [Fact]

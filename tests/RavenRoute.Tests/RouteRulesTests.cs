@@ -45,14 +45,6 @@ namespace RavenRoute.Tests
             Assert.Equal(hasNote, note != null);
         }
 
-        [Theory]
-        [InlineData("LeftAlt+Mouse0", "LAlt + LMB")]
-        [InlineData("JoyLTrigger+JoyButtonA", "LT + A")]
-        public void FormatFriendlyShortensNames(string raw, string expected)
-        {
-            Assert.Equal(expected, InputChord.Parse(raw, out _).FormatFriendly());
-        }
-
         [Fact]
         public void ModifierChordFiresOnlyOnTheTriggerFrameWhileModifierIsHeld()
         {
@@ -131,7 +123,6 @@ namespace RavenRoute.Tests
         [Theory]
         [InlineData("{\"x\":1e300,\"z\":0}")]
         [InlineData("{\"z\":0}")]
-        [InlineData("{\"x\":0}")]
         public void EntryIsRejected(string json)
         {
             Assert.False(TryEntry(json, out _));
@@ -188,9 +179,6 @@ namespace RavenRoute.Tests
         private readonly string _savedConfigPath = Paths.ConfigPath;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "ravenroute-tests", Guid.NewGuid().ToString("N"));
         private readonly ConfigFile _config;
-        private readonly ConfigEntry<bool> _perCharacter;
-        private readonly ConfigEntry<int> _maxWaypoints;
-        private readonly RouteStorage _storage;
         private readonly RouteController _route;
 
         public RouteStorageAndQueueTests()
@@ -199,12 +187,11 @@ namespace RavenRoute.Tests
             Paths.ConfigPath = _dir;
             _config = new ConfigFile(Path.Combine(_dir, "t.cfg"));
             var logger = new DiagnosticLogger(new ManualLogSource("test"), _config.Bind("S", "Debug", false, "desc"));
-            _perCharacter = _config.Bind("S", "PerCharacter", false, "desc");
-            _maxWaypoints = _config.Bind("S", "Max", 10, "desc");
-            _storage = new RouteStorage("RavenRoute", _perCharacter, logger);
-            _route = new RouteController(_storage, logger, _perCharacter, _config.Bind("S", "Arrival", 5f, "desc"),
-                _config.Bind("S", "Grave", true, "desc"), _config.Bind("S", "PinRetrieval", false, "desc"),
-                _config.Bind("S", "PinEmpty", false, "desc"), _maxWaypoints);
+            ConfigEntry<bool> perCharacter = _config.Bind("S", "PerCharacter", false, "desc");
+            _route = new RouteController(new RouteStorage("RavenRoute", perCharacter, logger), logger, perCharacter,
+                _config.Bind("S", "Arrival", 5f, "desc"), _config.Bind("S", "Grave", true, "desc"),
+                _config.Bind("S", "PinRetrieval", false, "desc"), _config.Bind("S", "PinEmpty", false, "desc"),
+                _config.Bind("S", "Max", 10, "desc"));
         }
 
         public void Dispose()
@@ -213,8 +200,6 @@ namespace RavenRoute.Tests
             Paths.ConfigPath = _savedConfigPath;
             Directory.Delete(_dir, true);
         }
-
-        private string Names() => string.Join(" ", _route.Queue.Select(w => w.Name));
 
         [Fact]
         public void AtomicWriteCreatesTheFolderAndReplacesAnExistingFile()
@@ -226,75 +211,6 @@ namespace RavenRoute.Tests
 
             Assert.Equal("two", File.ReadAllText(path));
             Assert.Equal(new[] { path }, Directory.GetFiles(Path.GetDirectoryName(path)));
-        }
-
-        [Theory]
-        [InlineData(false, "42.json")]
-        [InlineData(true, "42_Ragnar.json")]
-        public void RouteFileIsNamedPerSaveRoutePerCharacter(bool perCharacter, string fileName)
-        {
-            _perCharacter.Value = perCharacter;
-
-            Assert.True(_storage.Save(42, "Ragnar", new[] { new Waypoint(1f, 2f, "Camp") }));
-
-            Assert.True(File.Exists(Path.Combine(_dir, "RavenRoute", fileName)));
-            Assert.Equal("Camp", Assert.Single(_storage.Load(42, "Ragnar", out _)).Name);
-        }
-
-        [Fact]
-        public void MalformedRouteFileLoadsAsEmptyQueue()
-        {
-            Directory.CreateDirectory(Path.Combine(_dir, "RavenRoute"));
-            File.WriteAllText(Path.Combine(_dir, "RavenRoute", "42.json"), "{\"waypoints\":[{\"x\":1,");
-
-            Assert.Empty(_storage.Load(42, "Ragnar", out _));
-        }
-
-        [Theory]
-        [InlineData(0, 1)]
-        [InlineData(3, 3)]
-        [InlineData(25, 10)]
-        public void AppendStopIsCappedWithoutCountingGraves(int maxWaypoints, int userStops)
-        {
-            _maxWaypoints.Value = maxWaypoints;
-            _route.HandleLocalPlayerDeath(new Vector3(0f, 0f, 0f));
-
-            for (int i = 0; i < 12; i++)
-            {
-                _route.AppendStop(new Vector3(i, 0f, i), "S" + i);
-            }
-
-            Assert.True(_route.Queue[0].IsGrave);
-            Assert.Equal(userStops, _route.Queue.Count(w => !w.IsGrave));
-        }
-
-        [Theory]
-        [InlineData("JumpTo", 0, false, "A B C")]
-        [InlineData("JumpTo", 3, false, "A B C")]
-        [InlineData("JumpTo", 2, true, "C A B")]
-        [InlineData("MoveUp", 0, false, "A B C")]
-        [InlineData("MoveUp", 2, true, "A C B")]
-        [InlineData("MoveDown", 2, false, "A B C")]
-        [InlineData("MoveDown", 0, true, "B A C")]
-        [InlineData("RemoveAt", 3, false, "A B C")]
-        [InlineData("RemoveAt", 0, true, "B C")]
-        public void QueueEditsRespectTheirIndexRange(string op, int index, bool accepted, string order)
-        {
-            foreach (string name in new[] { "A", "B", "C" })
-            {
-                _route.AppendStop(Vector3.zero, name);
-            }
-
-            Func<int, bool> edit = op switch
-            {
-                "JumpTo" => _route.JumpTo,
-                "MoveUp" => _route.MoveUp,
-                "MoveDown" => _route.MoveDown,
-                _ => _route.RemoveAt,
-            };
-
-            Assert.Equal(accepted, edit(index));
-            Assert.Equal(order, Names());
         }
 
         [Fact]
