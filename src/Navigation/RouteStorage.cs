@@ -69,8 +69,7 @@ namespace RavenRoute.Navigation
             try
             {
                 object? raw = FileConfigIO.ParseJson(text);
-                // The UID and name passed in become the document's values. Anything stored in the
-                // file under those keys is not read.
+                // The UID and name passed in are used only where the file stores none.
                 RouteDocument doc = RouteDocument.FromJsonObject(raw, worldUid, characterName);
                 _logger.Info($"Loaded {doc.Waypoints.Count} waypoint(s) from '{Path.GetFileName(filePath)}'.");
                 return doc.Waypoints;

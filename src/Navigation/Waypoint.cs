@@ -170,6 +170,17 @@ namespace RavenRoute.Navigation
                 doc.SchemaVersion = (int)dv;
             }
 
+            // The stored UID and name win over the fallbacks when the file has them.
+            if (dict.TryGetValue("worldUid", out object? u) && u is double du)
+            {
+                doc.WorldUid = (long)du;
+            }
+
+            if (dict.TryGetValue("characterName", out object? c) && c is string cs)
+            {
+                doc.CharacterName = cs;
+            }
+
             // Entries that fail to parse are dropped one by one; the valid ones around them are
             // kept.
             if (dict.TryGetValue("waypoints", out object? arr) && arr is List<object?> entries)
