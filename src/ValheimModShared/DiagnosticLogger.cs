@@ -6,8 +6,8 @@ namespace ValheimModShared
 {
     /// <summary>
     /// Thin wrapper over the plug-in's log source. Debug lines are written only while the
-    /// DebugLogging setting is on, at the Info level that the loader's default log keeps, so callers can check <see cref="IsDebugEnabled"/> before
-    /// building expensive messages.
+    /// DebugLogging setting is on, at the Info level that the loader's default log keeps, so
+    /// callers can check <see cref="IsDebugEnabled"/> before building expensive messages.
     /// </summary>
     public sealed class DiagnosticLogger
     {
