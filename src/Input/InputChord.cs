@@ -75,8 +75,8 @@ namespace RavenRoute.Input
             }
 
             var tokens = new List<BindingToken>(parts.Length);
-            var zInputDiag = new List<string>(parts.Length);
-            var standardDiag = new List<string>(parts.Length);
+            var displayNames = new List<string>(parts.Length);
+            var diagnosticNames = new List<string>(parts.Length);
             for (int i = 0; i < parts.Length; i++)
             {
                 string part = parts[i].Trim();
@@ -97,8 +97,8 @@ namespace RavenRoute.Input
                     }
 
                     tokens.Add(new BindingToken(name));
-                    zInputDiag.Add(name);
-                    standardDiag.Add($"ZInput({name})");
+                    displayNames.Add(name);
+                    diagnosticNames.Add($"ZInput({name})");
                     continue;
                 }
 
@@ -109,15 +109,15 @@ namespace RavenRoute.Input
                     && parsedKey != KeyCode.None)
                 {
                     tokens.Add(new BindingToken(parsedKey));
-                    zInputDiag.Add(parsedKey.ToString());
-                    standardDiag.Add($"KeyCode({parsedKey})");
+                    displayNames.Add(parsedKey.ToString());
+                    diagnosticNames.Add($"KeyCode({parsedKey})");
                 }
                 else
                 {
                     // Not a KeyCode name — treat as a Valheim input action name.
                     tokens.Add(new BindingToken(part));
-                    zInputDiag.Add(part);
-                    standardDiag.Add($"ZInput({part})");
+                    displayNames.Add(part);
+                    diagnosticNames.Add($"ZInput({part})");
                 }
             }
 
@@ -139,8 +139,8 @@ namespace RavenRoute.Input
             BindingToken trigger = tokens[tokens.Count - 1];
             // DisplayText lists bare names, while the diagnostic also tags each token as KeyCode
             // or ZInput.
-            string displayText = string.Join(" + ", zInputDiag);
-            string diagnostic = string.Join(" + ", standardDiag);
+            string displayText = string.Join(" + ", displayNames);
+            string diagnostic = string.Join(" + ", diagnosticNames);
             return new InputChord(modifiers, trigger, isBound: true, displayText, diagnostic);
         }
 
