@@ -345,7 +345,7 @@ namespace RavenRoute.UI
                 return;
             }
 
-            if (_cfg.NavigateUpBinding.IsTriggered(out string upDev2, out string upInput2))
+            if (_cfg.NavigateUpBinding.IsTriggered(out _, out _))
             {
                 if (_selectedIndex > 0)
                 {
@@ -355,7 +355,7 @@ namespace RavenRoute.UI
                 }
                 return;
             }
-            if (_cfg.NavigateDownBinding.IsTriggered(out string downDev2, out string downInput2))
+            if (_cfg.NavigateDownBinding.IsTriggered(out _, out _))
             {
                 if (_selectedIndex < count - 1)
                 {
@@ -378,7 +378,7 @@ namespace RavenRoute.UI
                 }
                 return;
             }
-            if (_cfg.MoveUpBinding.IsTriggered(out string moveUpDev, out string moveUpInput))
+            if (_cfg.MoveUpBinding.IsTriggered(out _, out _))
             {
                 if (_selectedIndex > 0 && _routeController.MoveUp(_selectedIndex))
                 {
@@ -387,7 +387,7 @@ namespace RavenRoute.UI
                 }
                 return;
             }
-            if (_cfg.MoveDownBinding.IsTriggered(out string moveDownDev, out string moveDownInput))
+            if (_cfg.MoveDownBinding.IsTriggered(out _, out _))
             {
                 if (_selectedIndex < count - 1 && _routeController.MoveDown(_selectedIndex))
                 {
@@ -527,18 +527,18 @@ namespace RavenRoute.UI
                 "ClearAllButton", _uiFont, "Clear", 11, 46f, 22f,
                 _roundedSprite,
                 DangerBtnNormal, DangerBtnHover, DangerBtnPressed, ActionBtnDisabled, Color.white,
-                new Action(() =>
+                () =>
                 {
                     _logger.Info("[MapPanel] Clear button clicked.");
                     _routeController.Clear();
-                }));
+                });
 
             _drawerToggleButton = UiComponents.CreateActionButton(
                 headerGo.transform,
                 "DrawerToggleButton", _uiFont, "»", 13, 24f, 22f,
                 _roundedSprite,
                 ToggleBtnNormal, ToggleBtnHover, ToggleBtnPressed, ActionBtnDisabled, GoldColor,
-                new Action(ToggleExpandedFromMouse));
+                ToggleExpandedFromMouse);
             _drawerToggleLabel = _drawerToggleButton.GetComponentInChildren<Text>();
 
             // Divider
@@ -827,13 +827,13 @@ namespace RavenRoute.UI
                 Color rowNormal = isSelected
                     ? RowSelectedColor
                     : ((i % 2 == 0) ? RowEvenColor : RowOddColor);
-                var preview = rowButton.colors;
-                preview.normalColor = rowNormal;
-                preview.highlightedColor = isSelected ? RowSelectedColor : RowHoverColor;
-                preview.pressedColor = RowSelectedColor;
-                preview.selectedColor = RowSelectedColor;
-                preview.fadeDuration = 0.05f;
-                rowButton.colors = preview;
+                var rowColors = rowButton.colors;
+                rowColors.normalColor = rowNormal;
+                rowColors.highlightedColor = isSelected ? RowSelectedColor : RowHoverColor;
+                rowColors.pressedColor = RowSelectedColor;
+                rowColors.selectedColor = RowSelectedColor;
+                rowColors.fadeDuration = 0.05f;
+                rowButton.colors = rowColors;
                 rowButton.onClick.AddListener(() => OnRowClicked(rowIndex));
 
                 var rowH = rowGo.AddComponent<HorizontalLayoutGroup>();
@@ -878,31 +878,31 @@ namespace RavenRoute.UI
                     Button btnUp = UiComponents.CreateActionButton(rowGo.transform,
                         "MoveUp", _uiFont, "▲", 9, 20f, 20f, _roundedSprite,
                         ActionBtnNormal, ActionBtnHover, ActionBtnPressed, ActionBtnDisabled, Color.white,
-                        new Action(() =>
+                        () =>
                         {
                             if (_routeController.MoveUp(rowIndex))
                                 _selectedIndex = Mathf.Max(0, rowIndex - 1);
-                        }));
+                        });
                     btnUp.interactable = (i > 0);
 
                     Button btnDown = UiComponents.CreateActionButton(rowGo.transform,
                         "MoveDown", _uiFont, "▼", 9, 20f, 20f, _roundedSprite,
                         ActionBtnNormal, ActionBtnHover, ActionBtnPressed, ActionBtnDisabled, Color.white,
-                        new Action(() =>
+                        () =>
                         {
                             if (_routeController.MoveDown(rowIndex))
                                 _selectedIndex = Mathf.Min(_routeController.Count - 1, rowIndex + 1);
-                        }));
+                        });
                     btnDown.interactable = (i < count - 1);
 
                     UiComponents.CreateActionButton(rowGo.transform,
                         "Delete", _uiFont, "X", 10, 20f, 20f, _roundedSprite,
                         DangerBtnNormal, DangerBtnHover, DangerBtnPressed, ActionBtnDisabled, Color.white,
-                        new Action(() =>
+                        () =>
                         {
                             _logger.Debug($"[MapPanel] Row X clicked for stop #{rowIndex}.");
                             _routeController.RemoveAt(rowIndex);
-                        }));
+                        });
                 }
 
                 _rowViews.Add(new RowView
