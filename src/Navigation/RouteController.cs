@@ -24,7 +24,7 @@ namespace RavenRoute.Navigation
     {
         /// <summary>
         /// A grave entry farther than this from the retrieved tombstone stays in the queue. The
-        /// death-pin search below uses the same 18 m as a literal.
+        /// death-pin search below uses the same radius.
         /// </summary>
         private const float GraveMatchRadius = 18f; // metres
 
@@ -298,7 +298,6 @@ namespace RavenRoute.Navigation
         /// </summary>
         public void HandleOwnTombstoneRetrieved(Vector3 tombstonePos)
         {
-            bool queueChanged = false;
             int bestIndex = -1;
             // The search starts at the match radius, and <= lets an entry exactly 18 m away match.
             // On a tie the later index wins. Only one grave entry is removed per retrieval.
@@ -323,12 +322,7 @@ namespace RavenRoute.Navigation
             {
                 Waypoint removed = _queue[bestIndex];
                 _queue.RemoveAt(bestIndex);
-                queueChanged = true;
                 _logger.Info($"[Route] Grave retrieved -> cleared {removed} (Remaining: {_queue.Count}).");
-            }
-
-            if (queueChanged)
-            {
                 PersistAndNotify();
             }
 
@@ -467,7 +461,7 @@ namespace RavenRoute.Navigation
             // Vanilla death marker uses Minimap.PinType.Death. Match the nearest one within 18m.
             Minimap.PinData? nearest = null;
             // Squared distances are compared to skip the square root: 18 m squared is 324.
-            float bestSq = 18f * 18f;
+            float bestSq = GraveMatchRadius * GraveMatchRadius;
             for (int i = 0; i < pins.Count; i++)
             {
                 Minimap.PinData pin = pins[i];
