@@ -384,17 +384,17 @@ namespace RavenRoute.UI
             Vector2 forward = GetHorizontalCameraForward();
             // Camera right is the clockwise turn from camera forward.
             Vector2 right = new Vector2(forward.y, -forward.x);
-            float delta_x = target.X - playerPos.x;
-            float delta_z = target.Z - playerPos.z;
+            float dx = target.X - playerPos.x;
+            float dz = target.Z - playerPos.z;
             // Below 1 cm (0.01² = 0.0001), Atan2 would get a near-zero vector. The arrow keeps its
             // previous angle instead.
-            if (delta_x * delta_x + delta_z * delta_z < 0.0001f)
+            if (dx * dx + dz * dz < 0.0001f)
             {
                 return;
             }
 
-            float rightAmount = delta_x * right.x + delta_z * right.y;
-            float upAmount = delta_x * forward.x + delta_z * forward.y;
+            float rightAmount = dx * right.x + dz * right.y;
+            float upAmount = dx * forward.x + dz * forward.y;
             // With the camera facing +Z, forward is (0,1) and right is (1,0). A target due east
             // gives rightAmount 1 and upAmount 0, so Atan2 returns 90°, negated to -90. UI Z
             // rotation is counter-clockwise, so -90 turns the arrow to point right on screen.

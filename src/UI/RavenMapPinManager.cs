@@ -389,8 +389,8 @@ namespace RavenRoute.UI
                 int flippedY = textureHeight - 1 - y; // Unity flip
                 for (int x = 0; x < textureWidth; x++)
                 {
-                    byte buffer = rasterPixels[y * textureWidth + x];
-                    unityPixels[flippedY * textureWidth + x] = buffer switch
+                    byte pixel = rasterPixels[y * textureWidth + x];
+                    unityPixels[flippedY * textureWidth + x] = pixel switch
                     {
                         2 => outline,
                         1 => fill,

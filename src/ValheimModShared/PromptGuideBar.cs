@@ -99,7 +99,7 @@ namespace ValheimModShared
                 PromptGuideEntry entry = entries[i];
                 // Entries with a blank key hint get no item. An empty list leaves only the padded
                 // backdrop, 28 by 12 pixels before scaling.
-                if (entry.KeyHint == null || string.IsNullOrWhiteSpace(entry.KeyHint)) continue;
+                if (string.IsNullOrWhiteSpace(entry.KeyHint)) continue;
 
                 // The name keeps the source index, so skipped entries leave gaps, e.g. Prompt_0
                 // then Prompt_2.
